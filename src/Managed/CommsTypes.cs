@@ -49,6 +49,19 @@ namespace DORRAVEL.Comms.Managed
         UpdateFailed
     }
 
+    public interface ITransportLogger
+    {
+        void OnSendStarted(IEnumerable<byte> commandToSend);
+        void OnSendComplete();
+        void OnReceiveStarted();
+        void OnReceiveComplete(IEnumerable<byte> receivedResponse);
+    }
+
+    public interface INotatingTransportLogger : ITransportLogger
+    {
+        void LogNote(string note);
+    }
+
     internal interface IAhpFirmwareProvider
     {
         int EmbeddedFirmwareVersion { get; }

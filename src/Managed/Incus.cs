@@ -18,8 +18,8 @@ namespace DORRAVEL.Comms.Managed
 
         public Incus(ICommsDevice device) : base(
             device,
-            i2cAddress: 84,
-            spoofedManufacturerId: 0x55, //I2C ID for Otoplan
+            commandStartByte: 84,
+            commandEndByte: 0x55, //I2C ID for Otoplan
             firmwareProvider: new IncusFirmwareProvider())
         {
         }
