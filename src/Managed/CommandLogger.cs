@@ -52,7 +52,7 @@ namespace DORRAVEL.Comms.Managed
         {
             if (IsLogging)
             {
-                loggedResponses.Add(new Tuple<long, IEnumerable<byte>>(stopwatch.ElapsedTicks, receivedResponse));
+                loggedResponses.Add(new Tuple<long, IEnumerable<byte>>(stopwatch.Elapsed.Ticks, receivedResponse));
             }
         }
 
@@ -60,7 +60,7 @@ namespace DORRAVEL.Comms.Managed
         {
             if (IsLogging)
             {
-                loggedCommands.Add(new Tuple<long, IEnumerable<byte>>(stopwatch.ElapsedTicks, commandToSend));
+                loggedCommands.Add(new Tuple<long, IEnumerable<byte>>(stopwatch.Elapsed.Ticks, commandToSend));
             }
         }
 
@@ -74,7 +74,7 @@ namespace DORRAVEL.Comms.Managed
 
         public void LogNote(string note)
         {
-            loggedNotes.Add(Tuple.Create(stopwatch.ElapsedTicks, note));
+            loggedNotes.Add(Tuple.Create(stopwatch.Elapsed.Ticks, note));
         }
 
         public enum MessageDirection {  In, Out }

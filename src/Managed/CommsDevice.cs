@@ -57,7 +57,7 @@ namespace DORRAVEL.Comms.Managed
             //Start a stopwatch when we begin transmission to allow us to implement a timeout
             communicationTimer.Restart();
 
-            while (communicationTimer.ElapsedTicks < ReceiveTimeout.Ticks)
+            while (communicationTimer.Elapsed.Ticks < ReceiveTimeout.Ticks)
             {
                 if (IsDataAvailable())
                 {
@@ -92,7 +92,7 @@ namespace DORRAVEL.Comms.Managed
             communicationTimer.Restart();
             while (!IsOutputReadyToSend())
             {
-                if (communicationTimer.ElapsedTicks > SendTimeout.Ticks)
+                if (communicationTimer.Elapsed.Ticks > SendTimeout.Ticks)
                 {
                     throw new AhpException(AhpReturnCode.WriteFailed, "Outgoing Bluetooth connection is not available");
                 }

@@ -31,7 +31,7 @@ namespace DORRAVEL.Comms.Managed
             }
         }
 
-        public override CommsProtocol Protocol => CommsProtocol.I2C;
+        public override CommsProtocol Protocol => CommsProtocol.SDA;
 
         public override HearingAidPlatform Platform { get; }
 

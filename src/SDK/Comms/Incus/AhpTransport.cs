@@ -35,6 +35,8 @@ namespace DORRAVEL.Comms.Managed
         public override void Close()
         {
             IsOpen = false;
+
+            Parent.OnTransportClosed();
         }
     }
 }
