@@ -1,51 +1,26 @@
 using System;
 using System.Collections.Generic;
+using DORRAVEL.Comms.Managed.StandIns;
 
 namespace DORRAVEL.Comms.Managed.Tests
 {
     /// <summary>
     /// A test-only programmer link that answers each command it is sent with the next of the replies it was given
     /// </summary>
-    internal class ReplayDevice : CommsDevice
+    internal class ReplayDevice : ProgrammerStandIn
     {
         private readonly Queue<byte[]> replies;
 
-        private readonly List<byte> incoming = new List<byte>();
-
-        private bool isConnected = true;
-
         public ReplayDevice(params byte[][] replies)
+            : base("replay", 0x54, 0x55)
         {
             this.replies = new Queue<byte[]>(replies);
+            Connect();
         }
 
         public List<byte[]> Sent { get; } = new List<byte[]>();
 
-        public override string Address => "replay";
-
-        public override bool IsConnected => isConnected;
-
-        public override void Close()
-        {
-            isConnected = false;
-        }
-
         protected override TimeSpan ReceiveTimeout => TimeSpan.FromMilliseconds(50);
-
-        protected override bool IsDataAvailable() => incoming.Count > 0;
-
-        protected override int ReadIncomingData(byte[] buffer, int offset, int length)
-        {
-            var count = Math.Min(length, incoming.Count);
-            incoming.CopyTo(0, buffer, offset, count);
-            incoming.RemoveRange(0, count);
-            return count;
-        }
-
-        protected override void EnsureStreamsAreEmpty()
-        {
-            incoming.Clear();
-        }
 
         protected override void SendOutgoingData(byte[] data)
         {
@@ -53,7 +28,7 @@ namespace DORRAVEL.Comms.Managed.Tests
 
             if (replies.Count > 0)
             {
-                incoming.AddRange(replies.Dequeue());
+                Replies.AddRange(replies.Dequeue());
             }
         }
     }

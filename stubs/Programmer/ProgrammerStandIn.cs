@@ -25,7 +25,7 @@ namespace DORRAVEL.Comms.Managed.StandIns
 
         private readonly List<byte> Commands = new List<byte>();
 
-        private readonly List<byte> Replies = new List<byte>();
+        protected readonly List<byte> Replies = new List<byte>();
 
         private ProgrammerCable Side;
 
@@ -50,7 +50,7 @@ namespace DORRAVEL.Comms.Managed.StandIns
 
         public override bool IsConnected => isConnected;
 
-        internal void Connect()
+        protected internal void Connect()
         {
             isConnected = true;
         }
