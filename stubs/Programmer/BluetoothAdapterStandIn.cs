@@ -1,5 +1,5 @@
 // Stand-in for the platform's Bluetooth adapter: always available, it links to one programmer stand-in
-// an address, an Incus with an aid on both sides and an AHPro3 with an aid on the left only. Each stand-in
+// per address, an Incus with an aid on both sides and an AHPro3 with an aid on the left only. Each stand-in
 // lasts from one link to the next, as a real programmer and its flash do.
 using System.Collections.Generic;
 using System.Linq;
