@@ -61,7 +61,7 @@ namespace DORRAVEL.Comms.Managed.Tests
         }
 
         [Theory]
-        [InlineData(BluetoothAdapterStandIn.IncusAddress, 0x1B80)]
+        [InlineData(BluetoothAdapterStandIn.IncusAddress, 0x3780)]
         [InlineData(BluetoothAdapterStandIn.Ahpro3Address, 0x3F80)]
         public void GetFirmwareVersionReadsTheVersionPage(string address, int versionPageAddress)
         {
@@ -71,11 +71,13 @@ namespace DORRAVEL.Comms.Managed.Tests
             Assert.Equal(7, programmer.GetFirmwareVersion());
         }
 
-        [Fact]
-        public void EnsureFirmwareUpgradedWritesAnOlderProgrammerOnce()
+        [Theory]
+        [InlineData(BluetoothAdapterStandIn.IncusAddress)]
+        [InlineData(BluetoothAdapterStandIn.Ahpro3Address)]
+        public void EnsureFirmwareUpgradedWritesAnOlderProgrammerOnce(string address)
         {
             var progress = new ProgressLog();
-            var programmer = Acquire(BluetoothAdapterStandIn.Ahpro3Address);
+            var programmer = Acquire(address);
             var standIn = StandIn;
 
             Assert.True(programmer.EnsureFirmwareUpgraded(progress));
@@ -83,10 +85,11 @@ namespace DORRAVEL.Comms.Managed.Tests
             Assert.False(standIn.IsConnected);
             using (var provider = new AHPro3.AHPro3FirmwareProvider())
             {
-                Assert.Equal(provider.FirmwarePages.SelectMany(page => page.Value), standIn.Flash);
+                var pages = address == BluetoothAdapterStandIn.IncusAddress ? new Incus.IncusFirmwareProvider().FirmwarePages : provider.FirmwarePages;
+                Assert.All(pages, page => Assert.Equal(page.Value, standIn.Flash.Skip(page.Key).Take(page.Value.Length)));
             }
 
-            Assert.False(Acquire(BluetoothAdapterStandIn.Ahpro3Address).EnsureFirmwareUpgraded(progress));
+            Assert.False(Acquire(address).EnsureFirmwareUpgraded(progress));
             Assert.Equal((FirmwareStatus.UpdateNotRequired, 100), progress.Last());
         }
 

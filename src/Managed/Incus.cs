@@ -44,7 +44,7 @@ namespace DORRAVEL.Comms.Managed
         internal class IncusFirmwareProvider : IAhpFirmwareProvider
         {
             const string FirmwareFile = "DORRAVEL.Comms.Managed.Firmware.incusComposite.hex";
-            public int FirmwareVersionPageAddress => FwVersionPageAddress;
+            public int FirmwareVersionPageAddress => FwVersionPageAddress + BaseAddress;
 
             const int PageSize = 128;
             const int BaseAddress = 0x1C00;
@@ -72,7 +72,7 @@ namespace DORRAVEL.Comms.Managed
             protected int ReadManifestFirmwareVersion()
             {
                 var versionPageData = FirmwarePages
-                .Where(arg => arg.Key == FirmwareVersionPageAddress + BaseAddress)
+                .Where(arg => arg.Key == FirmwareVersionPageAddress)
                 .First().Value;
                 return ParseFirmwareVersion(versionPageData);
             }
