@@ -83,10 +83,10 @@ namespace DORRAVEL.Comms.Managed.Tests
             Assert.True(programmer.EnsureFirmwareUpgraded(progress));
             Assert.Equal((FirmwareStatus.Updated, 100), progress.Last());
             Assert.False(standIn.IsConnected);
-            using (var provider = new AHPro3.AHPro3FirmwareProvider())
+            var provider = address == BluetoothAdapterStandIn.IncusAddress ? (IAhpFirmwareProvider)new Incus.IncusFirmwareProvider() : new AHPro3.AHPro3FirmwareProvider();
+            using (provider as IDisposable)
             {
-                var pages = address == BluetoothAdapterStandIn.IncusAddress ? new Incus.IncusFirmwareProvider().FirmwarePages : provider.FirmwarePages;
-                Assert.All(pages, page => Assert.Equal(page.Value, standIn.Flash.Skip(page.Key).Take(page.Value.Length)));
+                Assert.All(provider.FirmwarePages, page => Assert.Equal(page.Value, standIn.Flash.Skip(page.Key).Take(page.Value.Length)));
             }
 
             Assert.False(Acquire(address).EnsureFirmwareUpgraded(progress));
