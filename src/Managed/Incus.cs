@@ -18,7 +18,7 @@ namespace DORRAVEL.Comms.Managed
 
         public Incus(ICommsDevice device) : base(
             device,
-            commandStartByte: 84,
+            commandStartByte: 0x54,
             commandEndByte: 0x55, //I2C ID for Otoplan
             firmwareProvider: new IncusFirmwareProvider())
         {
@@ -83,12 +83,12 @@ namespace DORRAVEL.Comms.Managed
                         => Enumerable.Reverse(bytes).Aggregate(0, (prev, cur) => (prev << 8) | cur);
 
                 const int devEmbeddedFirmwareVersionId = 0x7250746E;
-                const int EmbeddedFirmwareVersion = 10;
+                const int devEmbeddedFirmwareVersion = 10;
 
                 var firmwareVersionInteger = LittleEndianBytesToInteger(versionPageData.Skip(124).Take(4));
                 if (firmwareVersionInteger == devEmbeddedFirmwareVersionId)
                 {
-                    return EmbeddedFirmwareVersion;
+                    return devEmbeddedFirmwareVersion;
                 }
 
                 return firmwareVersionInteger;
