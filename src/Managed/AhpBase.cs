@@ -237,16 +237,16 @@ namespace DORRAVEL.Comms.Managed
         {
             void EraseAndWrite(KeyValuePair<int, byte[]> page)
             {
-                var tt = TwiddleInt(page.Key);
-                EraseFirmwarePage(tt.Item1, tt.Item2);
-                WriteFirmwarePage(tt.Item1, tt.Item2, page.Value);
+                var address = TwiddleInt(page.Key);
+                EraseFirmwarePage(address.Item1, address.Item2);
+                WriteFirmwarePage(address.Item1, address.Item2, page.Value);
             }
 
             bool Check(KeyValuePair<int, byte[]> page)
             {
-                var tt = TwiddleInt(page.Key);
+                var address = TwiddleInt(page.Key);
 
-                var verify = ReadAtAddress(tt.Item1, tt.Item2);
+                var verify = ReadAtAddress(address.Item1, address.Item2);
 
                 return page.Value.SequenceEqual(verify);
             }
@@ -267,7 +267,7 @@ namespace DORRAVEL.Comms.Managed
                     foreach (var page in provider.FirmwarePages)
                     {
                         current++;
-                        var percent = (int)((((current / (double)count)) * 100));
+                        var percent = (int)(current / (double)count * 100);
 
                         EraseAndWrite(page);
 
@@ -279,7 +279,7 @@ namespace DORRAVEL.Comms.Managed
                     foreach(var page in provider.FirmwarePages)
                     {
                         current++;
-                        var percent = (int)((((current / (double)count)) * 100));
+                        var percent = (int)(current / (double)count * 100);
 
                         if (!Check(page))
                         {
