@@ -49,7 +49,7 @@ namespace DORRAVEL.Comms.Managed
 
                 if(FirmwareResourceStream.Length % PageSize != 0)
                 {
-                    throw new System.InvalidOperationException($"Firmware resource {FirmwareFile} contains a non-integral number of pages");
+                    throw new InvalidOperationException($"Firmware resource {FirmwareFile} contains a non-integral number of pages");
                 }
 
                 lazyEmbeddedFirmwareVersion = new Lazy<int>(ReadManifestFirmwareVersion);

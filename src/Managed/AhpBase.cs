@@ -141,11 +141,11 @@ namespace DORRAVEL.Comms.Managed
             }
 
             // Attempt to read terminating byte where payload length > 0
-            int terminatorLength = lengthOfDataToRead;
+            int lengthWithTerminator = lengthOfDataToRead;
 
-            terminatorLength += (terminatorLength > 0 ? 1 : 0);
+            lengthWithTerminator += (lengthWithTerminator > 0 ? 1 : 0);
 
-            var data = CommsDevice.ReceiveData(terminatorLength);
+            var data = CommsDevice.ReceiveData(lengthWithTerminator);
 
             if (lengthOfDataToRead > 0 && data.Last() != AhpCommandEndByte)
             {
